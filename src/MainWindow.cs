@@ -199,6 +199,7 @@ namespace easy_multicast_udp
 			// and tx connect buttons are disabled.
 			th = new Thread(new ThreadStart(recv_func));
 			th.Priority = ThreadPriority.Highest;
+			th.IsBackground = true;
 			th.Start();
 			// Spins until the new thread reports alive, so the worker is running before the click
 			// handler returns.
@@ -403,9 +404,7 @@ namespace easy_multicast_udp
 					SpeedCounter += readBytes;
 					int curTC = System.Environment.TickCount;
 
-					// TickCount wraps about every 24.9 days. Across the wrap this comparison and
-					// the differences give wrong results for one frame or more.
-					if (curTC >= nextTC)
+					if (curTC - nextTC >= 0)
 					{
 						int curT = (curTC - lastTC);
 						// Bytes per elapsed ms divided by 1.024 gives KB/s, since 1 byte/ms is
@@ -586,11 +585,10 @@ namespace easy_multicast_udp
 					int T = (curTC - lastTC);
 					// Rate so far in the current frame in KB/s. A packet is sent only while this
 					// is below required_tx_speed, so the send rate stays near the target. At the
-					// very start of a frame T can be 0, which divides by zero in floating point
-					// and is then cast to int.
+					// very start of a frame T can be 0, and then nothing is sent.
 					int current_tx_speed = (int)((SpeedCounter) / (1.024 * T));
 
-					if (udp != null && current_tx_speed<required_tx_speed)
+					if (udp != null && T > 0 && current_tx_speed<required_tx_speed)
 					{
 						try
 						{
@@ -604,7 +602,7 @@ namespace easy_multicast_udp
 					}
 
 					SpeedCounter += writeBytes;
-					if (curTC >= nextTC)
+					if (curTC - nextTC >= 0)
 					{
 						if (current_tx_speed > 0)
 						{
