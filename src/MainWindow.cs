@@ -144,12 +144,25 @@ namespace easy_multicast_udp
 			remote_ip = ip_addr;
 			remotePort = port_no;
 
+			// アドレスを解決する。解決できなければ、ポートを開かずに戻る
+			IPAddress[] arr;
+			try
+			{
+				arr = Dns.GetHostAddresses(ip_addr);
+			}
+			catch (Exception ex) when (ex is SocketException || ex is ArgumentException)
+			{
+				tb_status.Text = String.Format("アドレス {0} を解決できませんでした", ip_addr);
+				return;
+			}
+
 			// UDP通信を開始
 			try{
 				System.Text.Encoding encoding = System.Text.Encoding.UTF8;
-				// Binds the local port. A SocketException, for example when the port is already in
-				// use, leaves b_connected false and starts no thread.
-				udp = new UdpClient(remotePort);
+				// Binds the local port, in the address family of an IPv6 multicast group when the
+				// address is one. A SocketException, for example when the port is already in use,
+				// leaves b_connected false and starts no thread.
+				udp = new UdpClient(remotePort, arr[0].IsIPv6Multicast ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork);
 			}	
 			catch (SocketException)
 			{
@@ -162,7 +175,6 @@ namespace easy_multicast_udp
 			b_connected = true;
 
 			// マルチキャストグループ登録
-			IPAddress[] arr = Dns.GetHostAddresses(ip_addr);
 			byte[] octed = arr[0].GetAddressBytes();
 			// First octet 224 to 239 (0xE0 to 0xEF) is the IPv4 multicast range. Only those
 			// addresses, or IPv6 multicast, join a group. Any other address binds the port only.
@@ -366,6 +378,7 @@ namespace easy_multicast_udp
 			int SpeedCounter = 0;
 			int lastTC = System.Environment.TickCount; // 前回の時刻
 			int nextTC = lastTC + GRAPH_UPDATE_TIME; // 次の時刻
+			IAsyncResult asyncresult = null; // 完了待ちの非同期受信
 			while (!requestStopThread)
 			{
 				if (b_connected)
@@ -376,28 +389,33 @@ namespace easy_multicast_udp
 					{
 						TimeSpan timeout = TimeSpan.FromMilliseconds(INTERVAL_TIMEOUT);
 
-						// Receiveの非同期 版
-						ManualResetEvent receiving = new ManualResetEvent(false);
-						IAsyncResult asyncresult = udp.BeginReceive(
-							this.onReceiveCompleted,	//非同期の場合の終了時コール
-							receiving					//コールのパラメーター
-							);
-
-						// 受信が完了するまで待つ
-						do{}
-						while (!asyncresult.AsyncWaitHandle.WaitOne(timeout) && !asyncresult.IsCompleted);
-
-						// 非同期受信の終了
-						try
+						// Receiveの非同期 版。前回の受信が終わっていなければ、それを待ち続ける
+						if (asyncresult == null)
 						{
-							// 受信完了したデータを取得する。　※SocketError例外あり
-							var bytes = udp.EndReceive(asyncresult, ref remoteEP);
-							readBytes = bytes.Length;
+							ManualResetEvent receiving = new ManualResetEvent(false);
+							asyncresult = udp.BeginReceive(
+								this.onReceiveCompleted,	//非同期の場合の終了時コール
+								receiving					//コールのパラメーター
+								);
 						}
-						catch (ObjectDisposedException)
+
+						// 受信の完了を最大 INTERVAL_TIMEOUT 待つ。未完了でも、停止要求とグラフの更新を見に行く
+						if (asyncresult.AsyncWaitHandle.WaitOne(timeout) || asyncresult.IsCompleted)
 						{
-							// 受信中にソケットが閉じられた
-							readBytes = 0;
+							// 非同期受信の終了
+							try
+							{
+								// 受信完了したデータを取得する。　※SocketError例外あり
+								var bytes = udp.EndReceive(asyncresult, ref remoteEP);
+								readBytes = bytes.Length;
+							}
+							catch (ObjectDisposedException)
+							{
+								// 受信中にソケットが閉じられた
+								readBytes = 0;
+							}
+							((ManualResetEvent)asyncresult.AsyncState).Close();
+							asyncresult = null;
 						}
 					}
 
@@ -419,6 +437,7 @@ namespace easy_multicast_udp
 						}
 						else
 						{
+							rx_speed[graph_pos] = 0; // 前周の値を残さない
 							// グラフ座標をインクリメント
 							if (++graph_pos >= GRAPH_WIDTH)
 							{
@@ -447,9 +466,14 @@ namespace easy_multicast_udp
 		// === 通信モジュール ===
 		private void btn_rx_connect_Click(object sender, RoutedEventArgs e)
 		{
-			if (!b_connected)
+			ushort port_no;
+			if (!ushort.TryParse(rx_port_no.Text, out port_no))
 			{
-				connect(new void_func_delegate(recv_data), rx_ip_addr.Text, int.Parse(rx_port_no.Text));
+				tb_status.Text = String.Format("ポート番号 {0} が正しくありません", rx_port_no.Text);
+			}
+			else if (!b_connected)
+			{
+				connect(new void_func_delegate(recv_data), rx_ip_addr.Text, port_no);
 			}
 		}
 
@@ -610,6 +634,7 @@ namespace easy_multicast_udp
 						}
 						else
 						{
+							tx_speed[graph_pos] = 0; // 前周の値を残さない
 							// グラフ座標をインクリメント
 							if (++graph_pos >= GRAPH_WIDTH)
 							{
@@ -635,9 +660,14 @@ namespace easy_multicast_udp
 		// === 通信モジュール ===
 		private void btn_tx_connect_Click(object sender, RoutedEventArgs e)
 		{
-			if (!b_connected)
+			ushort port_no;
+			if (!ushort.TryParse(tx_port_no.Text, out port_no))
 			{
-				connect(new void_func_delegate(send_data), tx_ip_addr.Text, int.Parse(tx_port_no.Text));
+				tb_status.Text = String.Format("ポート番号 {0} が正しくありません", tx_port_no.Text);
+			}
+			else if (!b_connected)
+			{
+				connect(new void_func_delegate(send_data), tx_ip_addr.Text, port_no);
 			}
 		}
 
@@ -676,7 +706,12 @@ namespace easy_multicast_udp
 
 		private void Slider_tx_speed(object sender, RoutedPropertyChangedEventArgs<double> e)
 		{
-			tbx_tx_speed.Text = slider_tx_speed.Value.ToString();
+			double value;
+			// 入力中の文字列が同じ値を表すなら書き換えない（"2." などの入力途中を残す）
+			if (!double.TryParse(tbx_tx_speed.Text, out value) || value != slider_tx_speed.Value)
+			{
+				tbx_tx_speed.Text = slider_tx_speed.Value.ToString();
+			}
 			required_tx_speed = (int)(slider_tx_speed.Value * 1000.0);
 		}
 
@@ -694,6 +729,12 @@ namespace easy_multicast_udp
 					break; // 停止完了
 				}
 				Thread.Sleep(1);
+			}
+
+			// 接続中ならソケットを閉じる
+			if (b_connected)
+			{
+				disconnect(null);
 			}
 		}
 	}
