@@ -158,7 +158,6 @@ namespace easy_multicast_udp
 
 			// UDP通信を開始
 			try{
-				System.Text.Encoding encoding = System.Text.Encoding.UTF8;
 				// Binds the local port, in the address family of an IPv6 multicast group when the
 				// address is one. A SocketException, for example when the port is already in use,
 				// leaves b_connected false and starts no thread.
