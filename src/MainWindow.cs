@@ -593,7 +593,7 @@ namespace easy_multicast_udp
 			// === 送信メッセージ文字列設定 ===
 			var send_buff = new byte[1024];
 			int SpeedCounter = 0;
-			for (int i = 0; i < 1024; i++)
+			for (int i = 0; i < send_buff.Length; i++)
 			{
 				send_buff[i] = (byte)(i & 0xff);
 			}
